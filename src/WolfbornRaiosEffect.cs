@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Wolfborn;
 
 namespace Wolfborn
