@@ -70,6 +70,7 @@ namespace Wolfborn
             }
             m_nview = GetComponent<ZNetView>();
             m_character = GetComponent<Character>();
+            RegisterRPCs();
             
             // Done in Awake so the game's per-level size scaling never applies before this
             // component sets its own scale.
@@ -472,13 +473,13 @@ namespace Wolfborn
             if (leveledUp)
             {
                 OnLevelUpEffect();
+                TriggerLevelUpNotification();
             }
         }
 
         private float GetRequiredXPForLevel(int level)
         {
-            // Level 1 needs 100, level 9 needs 900; the real threshold differs from xpToNextLevel.
-            return level * 100f;
+            return Mathf.Round(150f * Mathf.Pow(1.4542f, level - 1));
         }
 
         /// <summary>
