@@ -41,6 +41,10 @@ namespace Wolfborn.Tests
         /// <summary>Empties the world but for the player, and forgets what was printed.</summary>
         public static void Reset()
         {
+            foreach (GameObject effect in EngineLoop.Objects.Where(go => go.transform.parent == null && go.name.EndsWith("(Clone)") && go.GetComponent<ZNetView>() == null))
+            {
+                UnityEngine.Object.DestroyImmediate(effect);
+            }
             foreach (ZDO zdo in ZDOMan.instance.GetAllZDOs().Where(z => z.m_uid != Player.GetZDOID()))
             {
                 GameObject go = ZNetScene.instance.FindInstance(zdo.m_uid);
@@ -93,6 +97,41 @@ namespace Wolfborn.Tests
             Frames(0.25f);
             return wolf.GetComponent<WolfbornCompanion>();
         }
+
+        /// <summary>A companion from its own prefab, with a level already stored in its ZDO.</summary>
+        public static WolfbornCompanion Stored(string prefab, int level, Vector3 position)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
+            go.GetComponent<ZNetView>().GetZDO().Set(WolfbornZDOManager.Hash_WolfLevel, level);
+            Frames(0.5f);
+            return go.GetComponent<WolfbornCompanion>();
+        }
+
+        /// <summary>Moves the player at once, as a teleport does, and lets a frame pass.</summary>
+        public static void Far(float metres)
+        {
+            Player.transform.position += new Vector3(0f, 0f, metres);
+            Frames(0.25f);
+        }
+
+        /// <summary>The player walks forward 2 m a frame.</summary>
+        public static void Walk(float metres)
+        {
+            for (float walked = 0f; walked < metres; walked += 2f)
+            {
+                Player.transform.position += new Vector3(0f, 0f, 2f);
+                Frames(0.25f);
+            }
+        }
+
+        /// <summary>The hunter kills a wild wolf with one bite.</summary>
+        public static void Kill(Character hunter)
+        {
+            NextBirth(false);
+            Hit(Spawn("Wolf", hunter.transform.position + new Vector3(2f, 0f, 0f)), hunter, 1000f);
+        }
+
+        public static bool Exists(string name) => EngineLoop.Objects.Any(go => go.name == name);
 
         public static void Hit(Character target, Character attacker, float damage, string weapon = null)
         {
