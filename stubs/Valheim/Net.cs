@@ -65,7 +65,6 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
     public int GetPrefab() => m_prefab;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => ZDOMan.instance != null && m_owner == ZDOMan.instance.m_sessionID;
     public bool IsValid() => m_valid;
@@ -92,7 +91,6 @@ public class ZDOMan
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     public IEnumerable<ZDO> GetAllZDOs() => m_objectsByID.Values.ToList();
 
     public void DestroyZDO(ZDO zdo)
@@ -116,7 +114,6 @@ public class ZNet : MonoBehaviour
     }
 
     public long GetUID() => m_uid;
-    public bool IsServer() => true;
 }
 
 /// <summary>Calls to registered handlers by name; the only peer is this process.</summary>

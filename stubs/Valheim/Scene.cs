@@ -73,7 +73,6 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     public GameObject FindInstance(ZDOID id) => m_instances.FirstOrDefault(p => p.Key.m_uid == id).Value?.gameObject;
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 
     internal void RemoveInstance(ZNetView view)
@@ -231,7 +230,6 @@ public class EnemyHud : MonoBehaviour
 
     private class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
         public GuiBar m_healthFast;
     }
@@ -259,7 +257,7 @@ public class EnemyHud : MonoBehaviour
             var bar = new GameObject("Health", typeof(RectTransform), typeof(GuiBar));
             bar.transform.SetParent(gui.transform, false);
             ((RectTransform)bar.transform).sizeDelta = new Vector2(100f, 5f);
-            m_huds[c] = new HudData { m_character = c, m_gui = gui, m_healthFast = bar.GetComponent<GuiBar>() };
+            m_huds[c] = new HudData { m_gui = gui, m_healthFast = bar.GetComponent<GuiBar>() };
         }
         foreach (var pair in m_huds.ToList())
         {
@@ -342,10 +340,8 @@ public class PrivateArea : MonoBehaviour
 
 public class CircleProjector : MonoBehaviour
 {
-    public float m_radius = 32f;
 }
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
