@@ -152,7 +152,7 @@ string Id(GameObject go) => go.GetComponent<ZNetView>().GetZDO().m_uid.ToString(
 IEnumerable<Piece> HammerPieces() => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.GetComponent<Piece>());
 
 // Effects: spawned copies that are no networked object of their own.
-IEnumerable<GameObject> Effects() => EngineLoop.Objects.Where(go => go.name.EndsWith("(Clone)") && go.GetComponent<ZNetView>() == null && go.GetComponentsInChildren<ZNetView>().Length == 0
+IEnumerable<GameObject> Effects() => EngineLoop.Objects.Where(go => go.name.EndsWith("(Clone)") && go.GetComponentsInChildren<ZNetView>().Length == 0
     && (go.transform.parent == null || go.transform.parent.GetComponent<ZNetView>() != null));
 
 void Look(GameObject go)
