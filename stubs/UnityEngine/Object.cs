@@ -142,7 +142,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Copies a hierarchy: objects, components and their fields, with references inside the hierarchy pointed at the copies.</summary>
+        /// <summary>
+        /// Copies a hierarchy: objects, components and their serialized fields (public ones, and all of the engine's
+        /// own components), with references inside the hierarchy pointed at the copies. Private runtime state starts fresh.
+        /// </summary>
         internal static GameObject CloneTree(GameObject source, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
@@ -154,6 +157,7 @@ namespace UnityEngine
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
+                        if (!f.IsPublic && t.Assembly != typeof(Component).Assembly) continue;
                         object value = f.GetValue(pair.Key);
                         if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
                         f.SetValue(pair.Value, value);

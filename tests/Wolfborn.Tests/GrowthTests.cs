@@ -77,10 +77,15 @@ namespace Wolfborn.Tests
         {
             WolfbornCompanion wolf = World.Tamed(new Vector3(0f, 0f, 5f));
             wolf.GetComponent<MonsterAI>().SetFollowTarget(null);
-            World.Far(-60f);
+            World.NextBirth(true);
+            World.Spawn("Wolf", new Vector3(60f, 0f, 0f));
             for (int i = 0; i < 10; i++) World.Kill(wolf.GetComponent<Character>());
-            Assert.Equal(2, wolf.wolfLevel);
-            Assert.DoesNotContain("reached level", World.Printed().ToString());
+            Assert.Contains("reached level 2!", World.Printed().ToString());
+
+            World.Far(-60f);
+            for (int i = 0; i < 15; i++) World.Kill(wolf.GetComponent<Character>());
+            Assert.Equal(3, wolf.wolfLevel);
+            Assert.DoesNotContain("reached level 3", World.Printed().ToString());
         }
     }
 }
