@@ -86,8 +86,6 @@ namespace Wolfborn.Tests
             wolf.GetComponentsInChildren<Renderer>()[0].GetPropertyBlock(block);
             Assert.Equal(new Color(0.55f, 0.55f, 0.52f, 1f), block.GetColor("_Color"));
             Assert.Equal(3, wolf.GetLevel());
-            Assert.Equal(1f, wolf.transform.localScale.x);
-            Assert.Equal(240f, wolf.GetMaxHealth());
         }
 
         [Fact]

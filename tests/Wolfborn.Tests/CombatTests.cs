@@ -59,8 +59,9 @@ namespace Wolfborn.Tests
         {
             World.NextBirth(true);
             Character wildCompanion = World.Spawn("Wolf", new Vector3(-2f, 0f, 5f));
-            World.Hit(wildCompanion, World.Player, 30f);
-            Assert.Equal(50f, wildCompanion.GetHealth());
+            World.Frames(0.25f);
+            World.Hit(wildCompanion, World.Player, 1000f);
+            Assert.True(wildCompanion == null);
 
             Character body = KnockedOut(out Character biter);
             World.Hit(biter, body, 50f);

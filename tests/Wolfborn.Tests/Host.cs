@@ -73,13 +73,14 @@ namespace Wolfborn.Tests
             return go.GetComponent<Character>();
         }
 
-        /// <summary>Fixes the random roll so the next birth is (or is not) a companion.</summary>
+        /// <summary>Fixes the random roll just inside (a companion) or just outside (a plain wolf) the one-in-five chance.</summary>
         public static void NextBirth(bool companion)
         {
             for (int seed = 0; ; seed++)
             {
                 UnityEngine.Random.InitState(seed);
-                if (UnityEngine.Random.value <= 0.2f == companion)
+                float roll = UnityEngine.Random.value;
+                if (System.Math.Abs(roll - 0.2f) < 0.01f && roll <= 0.2f == companion)
                 {
                     UnityEngine.Random.InitState(seed);
                     return;
