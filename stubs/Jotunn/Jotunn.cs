@@ -47,8 +47,8 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
@@ -63,10 +63,9 @@ namespace Jotunn.Configs
 {
     public class RequirementConfig
     {
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
+        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { Item = item; Amount = amount; Recover = recover; }
         public string Item { get; set; }
         public int Amount { get; set; }
-        public int AmountPerLevel { get; set; }
         public bool Recover { get; set; }
     }
 
@@ -107,7 +106,6 @@ namespace Jotunn.Entities
             {
                 m_resItem = ObjectDB.instance.GetItemPrefab(r.Item)?.GetComponent<ItemDrop>(),
                 m_amount = r.Amount,
-                m_amountPerLevel = r.AmountPerLevel,
                 m_recover = r.Recover
             }).ToArray();
         }

@@ -24,7 +24,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)Clone(original, null, true);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            Transform t = (copy as GameObject).transform;
             t.position = position;
             t.rotation = rotation;
             EngineLoop.AwakeTree(t.gameObject);
@@ -33,21 +33,11 @@ namespace UnityEngine
 
         private static Object Clone(Object original, Transform parent, bool deferAwake = false)
         {
-            switch (original)
-            {
-                case Material m:
-                    return new Material(m) { name = m.name + "(Clone)" };
-                case GameObject go:
-                    GameObject copy = GameObject.CloneTree(go, parent);
-                    copy.name = go.name + "(Clone)";
-                    if (!deferAwake) EngineLoop.AwakeTree(copy);
-                    return copy;
-                case Component c:
-                    GameObject owner = (GameObject)Clone(c.gameObject, parent, deferAwake);
-                    return owner.m_components[c.gameObject.m_components.IndexOf(c)];
-                default:
-                    return (Object)original.MemberwiseClone();
-            }
+            if (original is Material m) return new Material(m) { name = m.name + "(Clone)" };
+            GameObject copy = GameObject.CloneTree((GameObject)original, parent);
+            copy.name = original.name + "(Clone)";
+            if (!deferAwake) EngineLoop.AwakeTree(copy);
+            return copy;
         }
 
         public static void Destroy(Object obj, float t = 0f)
@@ -171,7 +161,7 @@ namespace UnityEngine
 
         private static GameObject CopyNode(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
+            var copy = new GameObject(source.name);
             copy.m_active = source.m_active;
             copy.transform.CopyLocal(source.transform);
             map[source] = copy;
@@ -244,7 +234,7 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
-        internal virtual void CopyLocal(Transform source)
+        internal void CopyLocal(Transform source)
         {
             localPosition = source.localPosition;
             localRotation = source.localRotation;
@@ -281,12 +271,6 @@ namespace UnityEngine
     {
         public Vector2 sizeDelta { get; set; }
         public Rect rect => new Rect(-sizeDelta.x / 2f, -sizeDelta.y / 2f, sizeDelta.x, sizeDelta.y);
-
-        internal override void CopyLocal(Transform source)
-        {
-            base.CopyLocal(source);
-            sizeDelta = ((RectTransform)source).sizeDelta;
-        }
     }
 
     /// <summary>

@@ -170,11 +170,7 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object => m_assets.FirstOrDefault(a => a.name == name) as T;
         public T[] LoadAllAssets<T>() where T : Object => m_assets.OfType<T>().ToArray();
 
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) m_assets.ForEach(DestroyImmediate);
-            m_destroyed = true;
-        }
+        public void Unload(bool unloadAllLoadedObjects) => m_destroyed = true;
     }
 
     public static class SystemInfo

@@ -32,7 +32,7 @@ public class ZNetScene : MonoBehaviour
 
         GameObject ward = CreatePrefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
         ward.GetComponent<Piece>().m_name = "$piece_guardstone";
-        ward.GetComponent<PrivateArea>().m_areaMarker = Child(ward, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>();
+        Child(ward, "AreaMarker", typeof(CircleProjector));
         var glow = new Material("guard_stone_glow");
         glow.SetColor("_EmissionColor", new Color(1f, 0.6f, 0.2f));
         Child(ward, "model", typeof(Renderer)).GetComponent<Renderer>().sharedMaterials = new[] { new Material("guard_stone"), glow };
@@ -121,13 +121,6 @@ public class ZNetScene : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
@@ -205,7 +198,7 @@ public class Localization
 public class MessageHud : MonoBehaviour
 {
     public static MessageHud instance;
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     private void Awake()
     {
@@ -217,8 +210,6 @@ public class MessageHud : MonoBehaviour
 
 public class GuiBar : MonoBehaviour
 {
-    private float m_value = 1f;
-    public void SetValue(float value) => m_value = value;
 }
 
 public class EnemyHud : MonoBehaviour
@@ -267,7 +258,6 @@ public class EnemyHud : MonoBehaviour
                 Destroy(pair.Value.m_gui);
                 m_huds.Remove(pair.Key);
             }
-            else pair.Value.m_healthFast.SetValue(c.GetHealth() / c.GetMaxHealth());
         }
     }
 
@@ -303,18 +293,16 @@ public interface Hoverable
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Max = 5, All = 100 }
+    public enum PieceCategory { Misc = 0, Max = 5 }
 
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel;
         public bool m_recover = true;
     }
 
@@ -335,7 +323,6 @@ public class PieceTable : MonoBehaviour
 
 public class PrivateArea : MonoBehaviour
 {
-    public CircleProjector m_areaMarker;
 }
 
 public class CircleProjector : MonoBehaviour
