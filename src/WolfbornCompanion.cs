@@ -284,11 +284,9 @@ namespace Wolfborn
                 zdo.Set(WolfbornZDOManager.Hash_IsCompanion, true);
 
                 // The key is written by name string rather than Hash_FollowTarget; readers must
-                // use the same form.
-                if (zdo.GetZDOID("WB_FollowTarget") != followID)
+                // use the same form. Only the owner, whose AI holds the real target, writes it.
+                if (m_nview.IsOwner() && zdo.GetZDOID("WB_FollowTarget") != followID)
                 {
-                    if (!m_nview.IsOwner())
-                        m_nview.ClaimOwnership();
                     zdo.Set("WB_FollowTarget", followID);
                 }
             }

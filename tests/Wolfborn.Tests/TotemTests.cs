@@ -58,6 +58,11 @@ namespace Wolfborn.Tests
         {
             Character left = World.Tamed(new Vector3(0f, 0f, -3f)).GetComponent<Character>();
             ZDOID leftId = left.GetZDOID();
+            // Another client owns it, and this client's AI follows nothing: the stored target stays.
+            left.GetComponent<ZNetView>().GetZDO().SetOwner(-1L);
+            left.GetComponent<MonsterAI>().SetFollowTarget(null);
+            World.Frames(0.25f);
+            Assert.False(left.GetComponent<ZNetView>().IsOwner());
             World.Far(150f);
             Assert.True(left == null);
             Character near = World.Tamed(World.Player.transform.position + new Vector3(0f, 0f, -3f)).GetComponent<Character>();
