@@ -42,7 +42,8 @@ namespace Wolfborn
             }
         }
         /// <summary>
-        /// Counted only on the owner; other clients keep it at whatever value they last set.
+        /// Updated only on the owner, from the wake time in the ZDO; other clients keep it at whatever
+        /// value they last set.
         /// </summary>
         public float unconsciousTimer = 0f;
         private const float UNCONSCIOUS_DURATION = 60f;
@@ -194,10 +195,10 @@ namespace Wolfborn
                     ai.enabled = false;
                 }
 
-                // O dono (quem viu o abate) apenas conta o tempo de hibernação
+                // O dono conta o tempo de hibernação pela hora de despertar gravada no ZDO
                 if (m_nview != null && m_nview.IsOwner())
                 {
-                    unconsciousTimer -= Time.deltaTime;
+                    unconsciousTimer = m_nview.GetZDO().GetFloat(WolfbornZDOManager.Hash_WakeTime) - (float)ZNet.instance.GetTimeSeconds();
                 }
 
                 // Manter HP em 1 e removendo efeitos de cura alheios para os dois lados
@@ -496,8 +497,10 @@ namespace Wolfborn
         public void SetUnconscious()
         {
             isUnconscious = true;
-            // Starts a 60-second timer; only the owner counts it down in LateUpdate.
+            // Starts a 60-second timer; the wake time goes to the ZDO, so whichever client owns the
+            // wolf counts it down in LateUpdate.
             unconsciousTimer = UNCONSCIOUS_DURATION;
+            m_nview?.GetZDO()?.Set(WolfbornZDOManager.Hash_WakeTime, (float)ZNet.instance.GetTimeSeconds() + UNCONSCIOUS_DURATION);
 
             Character c = GetComponent<Character>();
             if (c != null)

@@ -13,6 +13,7 @@ namespace Wolfborn
         /// Alias of Hash_IsUnconscious, so both names read and write the same ZDO key.
         /// </summary>
         public static readonly int Hash_Unconscious = Hash_IsUnconscious;
+        public static readonly int Hash_WakeTime = "WB_WakeTime".GetStableHashCode();
         public static readonly int Hash_Evaluated = "WB_Evaluated".GetStableHashCode();
         public static readonly int Hash_FollowTarget = "WB_FollowTarget".GetStableHashCode();
         public static readonly int Hash_TotemActive = "WB_TotemActive".GetStableHashCode();

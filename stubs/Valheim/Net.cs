@@ -104,6 +104,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private long m_uid;
+    private double m_netTime;
 
     private void Awake()
     {
@@ -114,6 +115,9 @@ public class ZNet : MonoBehaviour
     }
 
     public long GetUID() => m_uid;
+    /// <summary>World time, the same on every peer.</summary>
+    public double GetTimeSeconds() => m_netTime;
+    private void Update() => m_netTime += Time.deltaTime;
 }
 
 /// <summary>Calls to registered handlers by name; the only peer is this process.</summary>

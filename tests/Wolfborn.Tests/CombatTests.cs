@@ -46,7 +46,13 @@ namespace Wolfborn.Tests
             Assert.False(biter.GetComponent<MonsterAI>().CanSeeTarget(body));
             Assert.Contains("[ Unconscious ] (60s)", body.GetComponent<Tameable>().GetHoverText());
 
-            World.Frames(60f);
+            // Another client owns it for 20 s of the minute, then hands it back.
+            ZNetView view = body.GetComponent<ZNetView>();
+            World.Frames(10f);
+            view.GetZDO().SetOwner(-1L);
+            World.Frames(20f);
+            view.ClaimOwnership();
+            World.Frames(30f);
             Assert.False(wolf.isUnconscious);
             Assert.Equal(body.GetMaxHealth() * 0.3f, body.GetHealth(), 3);
             Assert.True(body.GetComponent<MonsterAI>().enabled);
