@@ -24,8 +24,9 @@ namespace Wolfborn
 
         public static void Initialize()
         {
-            // Guard against loading the bundle twice if the event fires more than once.
-            if (raiosBundle != null) return;
+            // Guard against loading the bundle twice if the event fires more than once; the bundle
+            // itself is unloaded below, so the prefab it left is checked.
+            if (raiosPrefab != null) return;
 
             Assembly assembly = Assembly.GetExecutingAssembly();
             string resourceName = null;
