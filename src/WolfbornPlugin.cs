@@ -5,12 +5,10 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Wolfborn.Configuration;
-using Jotunn.Managers;
 using Wolfborn.Utils;
 using UnityEngine;
 using Wolfborn;
 using BepInEx.Configuration;
-using Jotunn.Entities;
 
 namespace Wolfborn
 {
