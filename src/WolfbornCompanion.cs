@@ -139,10 +139,10 @@ namespace Wolfborn
             if (m_nview != null && m_nview.IsValid())
             {
                 // Formatação segura e padrão Valheim do nome do lobo para o ZRpc
-                Character q = GetComponent<Character>();
+                Character character = GetComponent<Character>();
                 // Falls back to a localisation key when no Character or no name, so the RPC never
                 // sends an empty name.
-                string wName = q != null ? q.GetHoverName() : "$wb_default_wolf_name";
+                string wName = character != null ? character.GetHoverName() : "$wb_default_wolf_name";
                 if (string.IsNullOrEmpty(wName)) wName = "$wb_default_wolf_name";
 
                 // Sent to every peer; each receiver shows the message only if its local player is
