@@ -115,9 +115,9 @@ namespace Wolfborn
 
             if (ZRoutedRpc.instance != null)
             {
-                // Target 0 sends the request to the server along with the player's ZDOID, so
+                // Sent to everybody, the server included, along with the player's ZDOID, so
                 // wolves in other zones can be moved too.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Wolfborn_RequestTotemTeleport", playerId, totemPos);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "Wolfborn_RequestTotemTeleport", playerId, totemPos);
 
                 if (m_nview != null && m_nview.IsValid())
                 {
